@@ -34,6 +34,7 @@ namespace check_url
 		
 		public HTTPClass()
 		{
+			ServicePointManager.CertificatePolicy = new AcceptAllCertificatePolicy();
 		}
 
 		public REPORT_TYPE reportType
@@ -308,7 +309,7 @@ namespace check_url
 				ptype.statuscode = Convert.ToInt32(hResp.StatusCode).ToString();
 				ptype.statusmessage = hResp.StatusDescription;
 				ptype.lastmod = hResp.LastModified.ToString();
-				ptype.contentlength = "0";
+				ptype.contentlength = hResp.ContentLength.ToString();
 			}
 			catch (WebException webEx)
 			{
