@@ -172,6 +172,7 @@ namespace check_url
 					}
 
 					templist.Clear();
+					Title = "";
 				}
 				else
 				{
