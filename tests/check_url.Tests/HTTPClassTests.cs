@@ -129,7 +129,9 @@ namespace check_url.Tests
 			HTTPClass h = new HTTPClass();
 			h.IsMARC = false;
 			h.Timeout = 500;
-			Assert.Contains("<statuscode>Timeout</statuscode>\n<statusmessage></statusmessage>", Check(h, "=856  40$u" + Server + "/slow\n\n", new string[] { "856" }));
+			string report = Check(h, "=856  40$u" + Server + "/slow\n\n", new string[] { "856" });
+			Assert.Contains("<statuscode>Timeout</statuscode>\n<statusmessage></statusmessage>", report);
+			Assert.DoesNotContain("<error></error>", report);
 
 			h.PublicProxy = new WebProxy(Server);
 			Assert.Contains("<statuscode>200</statuscode>", Check(h, "=856  40$uhttp://check-url.test/ok\n\n", new string[] { "856" }));
