@@ -219,7 +219,7 @@ namespace check_url
 						}
 					}
 
-					if (line.Substring(0,4) == "="+MARC_Title)
+					if (line.Length > 3 && line.Substring(0,4) == "="+MARC_Title)
 					{
 						int ti = -1;
 

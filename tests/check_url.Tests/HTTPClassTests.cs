@@ -65,7 +65,7 @@ namespace check_url.Tests
 			return h.Validate_URLs(source, dest, fields, out error) ? File.ReadAllText(dest) : "error " + error;
 		}
 
-		string Mnemonic = "=LDR  00000nam a2200000 a 4500\n=001  rec1\n=245  10$aTitled\n=500  \\\\$aSee " + Server +
+		string Mnemonic = "=LDR  00000nam a2200000 a 4500\n=001  rec1\nab\n=245  10$aTitled\n=500  \\\\$aSee " + Server +
 			"/ok\n=856  40$u" + Server + "/missing$zNote\n\n=LDR  00000nam a2200000 a 4500\n=856  40$u" + Server + "/ok\n\n";
 
 		[Fact]
