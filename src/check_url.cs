@@ -243,8 +243,7 @@ namespace check_url
 
 			sr.Close();
 
-			UTF8Encoding _UTF8Encoding = new UTF8Encoding(false);
-			StreamWriter sw = new StreamWriter(sDest, false, _UTF8Encoding); 
+			StreamWriter sw = new StreamWriter(sDest, false, new UTF8Encoding(false)); 
 			//load the header
 			string sReportHeader = Generate_Header(this.reportType, this.XSLT_PATH);
 			sw.WriteLine(sReportHeader);
