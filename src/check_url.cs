@@ -103,13 +103,13 @@ namespace check_url
 			url_pair utype;
 			utype = new url_pair();
 
-			int lTemp = 0;
+			int lEngineError = 0;
 
 			lError = 0;
 				
 			string source_file = sSource;
 			string tempFile = Path.GetTempFileName();
-			mengine60.mengine60 m = new mengine60.mengine60();
+			mengine60.mengine60 engine = new mengine60.mengine60();
 
 			//file Validation
 			if (sDest.Trim().Length == 0)
@@ -121,9 +121,9 @@ namespace check_url
 			if (IsMARC == true)
 			{
                 //Convert the MARC file through the engine to check the structure
-                if (m.ReadMarc(ref sSource, ref tempFile, out lTemp, 4) == 0)
+                if (engine.ReadMarc(ref sSource, ref tempFile, out lEngineError, 4) == 0)
                 {
-                    lError = -lTemp;
+                    lError = -lEngineError;
                     return false;
                 }
 
