@@ -186,9 +186,9 @@ namespace check_url
 							{
 								
 								Regex r = new Regex(RegexPattern);
-								foreach (Match m1 in r.Matches(line))
+								foreach (Match match in r.Matches(line))
 								{
-									string s = m1.Value;
+									string s = match.Value;
 									if (s.IndexOf(" ") > -1)
 										s = s.Substring(0, s.IndexOf(" "));
 
@@ -206,9 +206,9 @@ namespace check_url
 					{
 						
 						Regex r = new Regex(RegexPattern);
-						foreach (Match m1 in r.Matches(line))
+						foreach (Match match in r.Matches(line))
 						{
-							string s = m1.Value;
+							string s = match.Value;
 							if (s.IndexOf(" ") > -1)
 								s = s.Substring(0, s.IndexOf(" "));
 
@@ -221,11 +221,11 @@ namespace check_url
 
 					if (line.Length > 3 && line.Substring(0,4) == "="+MARC_Title)
 					{
-						int ti = -1;
+						int titleTag = -1;
 
-						if (Int32.TryParse(MARC_Title, out ti))
+						if (Int32.TryParse(MARC_Title, out titleTag))
 						{
-							if (ti < 10)
+							if (titleTag < 10)
 								Title = line.Substring(4).Trim();
 							else
 								Title = line.Substring(10);
@@ -248,20 +248,20 @@ namespace check_url
 			string sReportHeader = Generate_Header(this.reportType, this.XSLT_PATH);
 			sw.WriteLine(sReportHeader);
 
-			string s2 = "";
+			string sRecord = "";
 			//loop through the urls located
 			for (int i = 0; i < masterlist.Count; i++)
 			{
 				utype = (url_pair)masterlist[i];
 				HTTPRequest_URL(ref utype);
 	
-				s2 = "<record>\n<title>" + Normalize(utype.title) + "</title>\n<url>" + 
+				sRecord = "<record>\n<title>" + Normalize(utype.title) + "</title>\n<url>" + 
 							Normalize(utype.url) + "</url>\n<statuscode>" + utype.statuscode +
 							"</statuscode>\n<statusmessage>" + Normalize(utype.statusmessage) +
 							"</statusmessage>\n<lastmodified>" + utype.lastmod + "</lastmodified>\n<contentlength>" +
 							utype.contentlength + "</contentlength>\n<error>" + Normalize(utype.error) + "</error>\n</record>\n";
 						
-				sw.WriteLine(s2);
+				sw.WriteLine(sRecord);
 				SendEvent(new EventArgs());
 				
 
